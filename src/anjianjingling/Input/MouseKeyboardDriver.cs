@@ -1,0 +1,3 @@
+namespace anjianjingling.Input;
+
+public enum MouseButton { Left, Right, Middle }
