@@ -136,7 +136,7 @@ public sealed class WebViewBridge
         InvokeAction(async () =>
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-            await using var fs = new FileStream(path, FileMode.Create);
+            using var fs = new FileStream(path, FileMode.Create);
             await _web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, fs);
         });
     }

@@ -112,7 +112,7 @@ public sealed class LuaEditor : UserControl
         using var brushActive = new SolidBrush(Color.FromArgb(37, 99, 235));
 
         // 1. 获取 RichTextBox 当前第一个可见行
-        int firstLine = (int)SendMessage(_rtb.Handle, EM_GETFIRSTVISIBLELINE, nint.Zero, nint.Zero);
+        int firstLine = (int)SendMessage(_rtb.Handle, EM_GETFIRSTVISIBLELINE, IntPtr.Zero, IntPtr.Zero);
         int totalLines = _rtb.Lines.Length;
         int lineHeight = _rtb.Font.Height; // 行高
         int activeLine = _rtb.GetLineFromCharIndex(_rtb.SelectionStart);
@@ -162,7 +162,7 @@ public sealed class LuaEditor : UserControl
             int selStart = _rtb.SelectionStart;
             int selLen = _rtb.SelectionLength;
 
-            SendMessage(_rtb.Handle, WM_SETREDRAW, nint.Zero, nint.Zero);
+            SendMessage(_rtb.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
             _rtb.SelectAll();
             _rtb.SelectionColor = CPlain;
 
@@ -174,7 +174,7 @@ public sealed class LuaEditor : UserControl
 
             _rtb.Select(selStart, selLen);
             _rtb.SelectionColor = CPlain;
-            SendMessage(_rtb.Handle, WM_SETREDRAW, 1, nint.Zero);
+            SendMessage(_rtb.Handle, WM_SETREDRAW, 1, IntPtr.Zero);
             _rtb.Invalidate();
         }
         catch { /* 高亮失败不影响编辑 */ }

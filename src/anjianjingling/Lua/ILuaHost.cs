@@ -17,7 +17,7 @@ public interface ILuaHost
     void MouseUp(string button);
     void MouseWheel(int delta);
     void MouseDrag(int x1, int y1, int x2, int y2, int durationMs);
-    (int x, int y) MousePosition();
+    (int X, int Y) MousePosition();
 
     void KeyPress(string key);
     void KeyDown(string key);
@@ -25,10 +25,10 @@ public interface ILuaHost
     void HotKey(string expression);
     void TypeText(string text);
 
-    (int w, int h) ScreenSize();
+    (int W, int H) ScreenSize();
     string ColorAt(int x, int y);
-    (int x, int y) FindColor(int x1, int y1, int x2, int y2, string hex, int tolerance);
-    (int x, int y, double score) FindImage(int x1, int y1, int x2, int y2, string templatePath, double similarity);
+    (int X, int Y) FindColor(int x1, int y1, int x2, int y2, string hex, int tolerance);
+    (int X, int Y, double Sim) FindImage(int x1, int y1, int x2, int y2, string templatePath, double similarity);
     void ScreenShot(string path);
     string PickRegion(string savePath);
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using MoonSharp.Interpreter;
 
 namespace anjianjingling.Lua;
@@ -234,7 +235,7 @@ public sealed class LuaEngine
         }
 
         // 鼠标移到左上角 = 急停（二次确认排除抖动）
-        var now = Environment.TickCount64;
+        var now = Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
         if (now - _lastPanicCheckTick < 100) return;
         _lastPanicCheckTick = now;
         Native.Win32.GetCursorPos(out var p);
@@ -288,7 +289,7 @@ public sealed class LuaEngine
         if (string.IsNullOrEmpty(msg)) return msg;
         foreach (var (en, cn) in Dict)
             if (msg.Contains(en, StringComparison.OrdinalIgnoreCase))
-                msg = msg.Replace(en, cn, StringComparison.OrdinalIgnoreCase);
+                msg = Regex.Replace(msg, Regex.Escape(en), cn, RegexOptions.IgnoreCase);
         return msg.Trim();
     }
 }

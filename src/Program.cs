@@ -1,0 +1,14 @@
+using anjianjingling.Forms;
+
+namespace anjianjingling;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
+}
