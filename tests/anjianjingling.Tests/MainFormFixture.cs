@@ -1,0 +1,62 @@
+using System.Reflection;
+using anjianjingling.Forms;
+
+namespace anjianjingling.Tests;
+
+/// <summary>在 Xvfb 上用自己的 UI 线程跑一个真正的 MainForm，测试经它的私有接线驱动各项功能。</summary>
+public sealed class MainFormFixture : IDisposable
+{
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+    private readonly Thread _ui;
+    public MainForm Form { get; private set; } = null!;
+
+    public MainFormFixture()
+    {
+        var ready = new ManualResetEventSlim();
+        _ui = new Thread(() =>
+        {
+            Form = new MainForm();
+            Form.Shown += (s, e) => ready.Set();
+            Application.Run(Form);
+        });
+        _ui.SetApartmentState(ApartmentState.STA);
+        _ui.IsBackground = true;
+        _ui.Start();
+        ready.Wait(60000);
+    }
+
+    /// <summary>在 UI 线程上执行并返回结果。</summary>
+    public T Ui<T>(Func<T> f) => (T)Form.Invoke(f);
+    public void Ui(Action a) => Form.Invoke(a);
+
+    /// <summary>调用 MainForm 的私有方法（在 UI 线程上）。</summary>
+    public object? Call(string method, params object?[] args) =>
+        Ui(() => Form.GetType().GetMethod(method, Any)!.Invoke(Form, args));
+
+    public T Field<T>(string name) => (T)Form.GetType().GetField(name, Any)!.GetValue(Form)!;
+
+    public string LogText => Ui(() => Field<RichTextBox>("_logBox").Text);
+
+    public void ClearLog() => Ui(() => { Call("FlushLog"); Field<RichTextBox>("_logBox").Clear(); });
+
+    /// <summary>等待日志里出现某段文字。</summary>
+    public bool WaitLog(string text, int timeoutMs = 10000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (DateTime.UtcNow < end)
+        {
+            if (LogText.Contains(text)) return true;
+            Thread.Sleep(50);
+        }
+        return false;
+    }
+
+    public void Dispose()
+    {
+        try { Ui(() => Form.Close()); } catch { }
+        _ui.Join(10000);
+    }
+}
+
+[CollectionDefinition("MainForm")]
+public sealed class MainFormCollection : ICollectionFixture<MainFormFixture> { }
