@@ -35,6 +35,8 @@ public sealed class MainFormFixture : IDisposable
 
     public T Field<T>(string name) => (T)Form.GetType().GetField(name, Any)!.GetValue(Form)!;
 
+    public void SetField(string name, object? value) => Form.GetType().GetField(name, Any)!.SetValue(Form, value);
+
     public string LogText => Ui(() => Field<RichTextBox>("_logBox").Text);
 
     public void ClearLog() => Ui(() => { Call("FlushLog"); Field<RichTextBox>("_logBox").Clear(); });

@@ -1,15 +1,102 @@
+using anjianjingling.Forms;
 using anjianjingling.Lua;
+using System.ComponentModel;
 
 namespace anjianjingling.Tests;
 
 [Collection("MainForm")]
 public sealed class StartTests(MainFormFixture app)
 {
+    BindingList<LuaTask> Tasks => app.Field<BindingList<LuaTask>>("_tasks");
+    LuaTask? Current => app.Field<LuaTask?>("_current");
+    LuaEditor Editor => app.Field<LuaEditor>("_editor");
+
+    static Button FindButton(Control root, string text) =>
+        root.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Trim() == text)
+        ?? root.Controls.Cast<Control>().Select(c => FindButton(c, text)).FirstOrDefault(b => b != null)!;
+
     [Fact]
     public void MainWindowOpensWithDemoTaskSelected()
     {
         var list = app.Field<ListBox>("_taskList");
         Assert.Equal("演示任务", app.Ui(() => (list.SelectedItem as LuaTask)?.Name));
-        Assert.Contains("run(\"notepad.exe\")", app.Ui(() => app.Field<anjianjingling.Forms.LuaEditor>("_editor").Script));
+        Assert.Contains("run(\"notepad.exe\")", app.Ui(() => Editor.Script));
+    }
+
+    [Fact]
+    public void TaskListAddDuplicateMoveDeleteAndFields()
+    {
+        var demo = app.Ui(() => Current)!;
+        app.Call("AddTask");
+        var added = app.Ui(() => Current)!;
+        Assert.Equal(Tasks.Count - 1, Tasks.IndexOf(added));
+        app.Ui(() =>
+        {
+            app.Field<TextBox>("_txtName").Text = "改名";
+            app.Field<NumericUpDown>("_numLoop").Value = 3;
+            app.Field<NumericUpDown>("_numInterval").Value = 200;
+            app.Field<CheckBox>("_chkInfinite").Checked = true;
+            app.Field<CheckBox>("_chkEnabled").Checked = false;
+            app.Field<ComboBox>("_cboHotkey").SelectedItem = "F3";
+        });
+        Assert.Equal(("改名", 3, 200, true, false, "F3"),
+            (added.Name, added.LoopCount, added.IntervalMs, added.Infinite, added.Enabled, added.Hotkey));
+
+        app.Call("DuplicateTask");
+        var copy = app.Ui(() => Current)!;
+        Assert.Equal(("改名 副本", Tasks.IndexOf(added) + 1, "F3"), (copy.Name, Tasks.IndexOf(copy), copy.Hotkey));
+        app.Call("MoveTask", -1);
+        Assert.Equal(Tasks.IndexOf(added) - 1, Tasks.IndexOf(copy));
+        app.Call("MoveTask", -100);
+        app.Call("DeleteTask");
+        app.Ui(() => app.Field<ListBox>("_taskList").SelectedItem = added);
+        app.Call("DeleteTask");
+        Assert.Equal(new[] { demo }, Tasks.ToArray());
+        app.Ui(() => app.Field<ListBox>("_taskList").SelectedItem = demo);
+    }
+
+    [Fact]
+    public void TaskListAndScriptSaveToTheirFiles()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "aj_files");
+        Directory.CreateDirectory(dir);
+        var ajt = Path.Combine(dir, "tasks.ajt");
+        var lua = Path.Combine(dir, "a.lua");
+        app.SetField("_taskPath", ajt);
+        app.SetField("_luaPath", lua);
+        app.Call("SaveTaskList");
+        app.Call("SaveLua", false);
+        var back = LuaTaskFile.FromJson(File.ReadAllText(ajt));
+        Assert.Equal(Tasks.Select(t => (t.Name, t.Script)), back.Select(t => (t.Name, t.Script)));
+        Assert.Equal(app.Ui(() => Editor.Script), File.ReadAllText(lua));
+        Assert.True(app.WaitLog("任务列表已保存：" + ajt) && app.WaitLog("脚本已保存：" + lua));
+    }
+
+    [Fact]
+    public void EditorHighlightsTracksCaretAndResizesFont()
+    {
+        app.Ui(() =>
+        {
+            Editor.Script = "local x = 1\nlog(\"hi\")";
+            Editor.Inner.Select(13, 0);
+        });
+        Assert.Equal("行 2, 列 2", app.Ui(() => app.Field<ToolStripStatusLabel>("_ssCaret").Text));
+        Assert.Equal(Color.FromArgb(175, 45, 130), app.Ui(() => { Editor.Inner.Select(0, 5); return Editor.Inner.SelectionColor; }));
+        var size = app.Ui(() => Editor.Inner.Font.Size);
+        app.Ui(() => FindButton(app.Form, "A＋").PerformClick());
+        Assert.Equal(size + 1, app.Ui(() => Editor.Inner.Font.Size));
+        app.Ui(() => FindButton(app.Form, "A－").PerformClick());
+        app.Ui(() => FindButton(app.Form, "插入示例").PerformClick());
+        Assert.Equal(size, app.Ui(() => Editor.Inner.Font.Size));
+        Assert.StartsWith("-- 按键精灵", app.Ui(() => Current!.Script));
+    }
+
+    [Fact]
+    public void LogPaneShowsLinesAndClears()
+    {
+        app.Form.Log("日志测试行");
+        Assert.True(app.WaitLog("日志测试行"));
+        app.Ui(() => FindButton(app.Field<RichTextBox>("_logBox").Parent!, "清空").PerformClick());
+        Assert.DoesNotContain("日志测试行", app.LogText);
     }
 }
