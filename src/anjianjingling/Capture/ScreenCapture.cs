@@ -1,7 +1,19 @@
 namespace anjianjingling.Capture;
 
+/// <summary>屏幕截图：区域或整个虚拟屏幕（多显示器）。</summary>
 public sealed class ScreenCapture
 {
-    public Bitmap CaptureRegion(int x, int y, int width, int height) => throw new NotImplementedException();
-    public Bitmap CaptureScreen() => throw new NotImplementedException();
+    public Bitmap CaptureRegion(int x, int y, int width, int height)
+    {
+        var bmp = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using var g = Graphics.FromImage(bmp);
+        g.CopyFromScreen(x, y, 0, 0, new Size(width, height));
+        return bmp;
+    }
+
+    public Bitmap CaptureScreen()
+    {
+        var s = SystemInformation.VirtualScreen;
+        return CaptureRegion(s.Left, s.Top, s.Width, s.Height);
+    }
 }
