@@ -10,7 +10,6 @@ public sealed class ImageFinder
     {
         // 读字节再解码：路径含中文也能打开，且不占用文件
         using var templ = Cv2.ImDecode(File.ReadAllBytes(templatePath), ImreadModes.Color);
-        if (templ.Empty()) throw new InvalidDataException("无法读取模板图片：" + templatePath);
         if (templ.Width > shot.Width || templ.Height > shot.Height) return (-1, -1, 0);
 
         using var img = ToMat(shot);
