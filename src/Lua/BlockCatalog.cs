@@ -263,6 +263,7 @@ public static class BlockCatalog
         public string Call = "";     // findImage
         public int RetCount;         // 0=无赋值 1=x=... 2=x,y=...
         public List<int> ArgIdx = new();   // 每个调用实参对应哪个积木 slot
+        public List<int> RetIdx = new();   // 每个返回变量对应哪个积木 slot
     }
 
     private static List<TplInfo>? _tplCache;
@@ -296,6 +297,7 @@ public static class BlockCatalog
 
             var info = new TplInfo { Def = d, Call = m.Groups[1].Value };
             if (left.Length > 0) info.RetCount = Regex.Matches(left, @"\{\d+\}").Count;
+            foreach (Match ma in Regex.Matches(left, @"\{(\d+)\}")) info.RetIdx.Add(int.Parse(ma.Groups[1].Value));
             foreach (Match ma in Regex.Matches(m.Groups[2].Value, @"\{(\d+)\}"))
                 info.ArgIdx.Add(int.Parse(ma.Groups[1].Value));
             list.Add(info);
@@ -514,8 +516,12 @@ public static class BlockCatalog
                 if (rc != t.RetCount) continue;
             }
 
+            // 文本 / 键名槽位只收一个字符串字面量；表达式（变量、拼接）留给「自定义代码」原样保留
+            if (t.ArgIdx.Where((slot, k) => t.Def.Args[slot].Kind is ArgKind.Text or ArgKind.Key && !Regex.IsMatch(args[k], @"^""(?:[^""\\]|\\.)*""$")).Any()) continue;
+
             var b = new LuaBlock { Key = t.Def.Key };
             FillArgs(b, args, t.ArgIdx);
+            if (t.RetCount > 0) FillArgs(b, m.Groups[1].Value.Split(',').ToList(), t.RetIdx);
             return b;
         }
         return null;
@@ -572,8 +578,7 @@ public static class BlockCatalog
         s = s.Trim();
         if (s.Length >= 2 && ((s[0] == '"' && s[^1] == '"') || (s[0] == '\'' && s[^1] == '\'')))
         {
-            s = s[1..^1];
-            s = s.Replace("\\\"", "\"").Replace("\\'", "'").Replace("\\\\", "\\").Replace("\\n", "\n").Replace("\\t", "\t");
+            s = Regex.Replace(s[1..^1], @"\\(.)", m => m.Groups[1].Value switch { "n" => "\n", "t" => "\t", var c => c });
         }
         return s;
     }
