@@ -7,7 +7,7 @@ public sealed class LogBus
 {
     private readonly ConcurrentQueue<string> _lines = new();
 
-    public void Write(string line) => _lines.Enqueue(line);
+    public void Write(string line) => _lines.Enqueue(line.Replace('\t', ' '));   // 制表符换成空格：Mono 的 RichTextBox 绘制制表符会崩溃
 
     public List<string> Drain()
     {
