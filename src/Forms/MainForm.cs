@@ -1166,7 +1166,7 @@ public sealed class MainForm : Form, ILuaHost
                 host.Controls.Add(tb);
             }
         }
-        if (def.Shape is BlockShape.If or BlockShape.ElseIf)
+        if (def.Shape is BlockShape.If or BlockShape.ElseIf or BlockShape.IfExists)
         {
             var elBtn = MakeButton(block.HasElse ? "移除 否则 分支" : "添加 否则 分支", (s, e) => { _canvas!.ToggleElse(); BuildParamPanel(block); });
             elBtn.Margin = new Padding(3, 14, 3, 3);
@@ -1589,7 +1589,7 @@ public sealed class MainForm : Form, ILuaHost
         string? result = null;
         Invoke(new Action(() =>
         {
-            using var ov = new OverlayForm();
+            using var ov = new OverlayForm { SavePath = savePath == null ? null : ResolvePath(savePath) };
             ov.OnSaved += f => { result = f; };
             ov.ShowDialog(this);
             if (result == null && ov.SavedPath != null) result = ov.SavedPath;

@@ -47,8 +47,8 @@ internal sealed class AviWriter : IDisposable
         W("strf"); W(40); W(40); W(_w); W(_h); W((short)1); W((short)24);
         W("MJPG"); W(_w * _h * 3); W(0); W(0); W(0); W(0);
 
-        W("LIST"); _moviSizePos = _fs.Position; W(0); W("movi");
-        _moviDataStart = _fs.Position;
+        W("LIST"); _moviSizePos = _fs.Position; W(0);
+        _moviDataStart = _fs.Position; W("movi");   // idx1 偏移从 'movi' 标记算起（首帧为 4）
     }
 
     public void AddFrame(byte[] jpeg)
