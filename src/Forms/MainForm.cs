@@ -664,7 +664,7 @@ public sealed class MainForm : Form, ILuaHost
         {
             if (_txtRecPreview!.Text.Length > 0) _engine.Run(_txtRecPreview.Text);
         }, C_Green));
-        recActions.Controls.Add(MakeButton("清空", (s, e) => _txtRecPreview!.Clear()));
+        recActions.Controls.Add(MakeButton("清空", (s, e) => { _txtRecPreview!.Select(0, 0); _txtRecPreview.Clear(); }));
 
         _txtRecPreview = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Both, WordWrap = false,
                                        Font = new Font("Consolas", 10f), BackColor = Color.FromArgb(252, 253, 255), BorderStyle = BorderStyle.FixedSingle };

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace anjianjingling.Native;
 
@@ -82,11 +83,14 @@ public static class Win32
     [DllImport(User32)] public static extern bool SetCursorPos(int x, int y);
     [DllImport(User32, SetLastError = true)] public static extern uint SendInput(uint nInputs, INPUT[] pInputs, int cbSize);
 
+    /// <summary>一次注入若干键鼠事件。</summary>
+    public static void Send(params INPUT[] inputs) => SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
+
     [DllImport(User32)] public static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
     [DllImport(User32)] public static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
     [DllImport(User32)] public static extern bool EnumWindows(EnumWindowsProc lpEnumFunc, IntPtr lParam);
-    [DllImport(User32, CharSet = CharSet.Unicode)] public static extern int GetWindowTextW(IntPtr hWnd, char[] lpString, int nMaxCount);
+    [DllImport(User32, CharSet = CharSet.Unicode)] public static extern int GetWindowTextW(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
     [DllImport(User32)] public static extern int GetWindowTextLengthW(IntPtr hWnd);
     [DllImport(User32)] public static extern bool IsWindowVisible(IntPtr hWnd);
     [DllImport(User32)] public static extern bool IsIconic(IntPtr hWnd);
