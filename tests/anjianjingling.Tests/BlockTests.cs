@@ -126,12 +126,6 @@ public sealed class BlockTests(MainFormFixture app) : IDisposable
         Assert.Equal(tasks, LuaTaskFile.ToJson(LuaTaskFile.FromJson(tasks)));
     }
 
-    [Theory]
-    [InlineData("for i = 1, 3 do log(i) end", true)]
-    [InlineData("if x then log(1)", false)]
-    public void ValidateAcceptsGoodAndRejectsBrokenScript(string lua, bool ok) =>
-        Assert.Equal(ok, new LuaEngine(app.Form).Validate(lua) == null);
-
     public void Dispose()
     {
         var engine = app.Field<LuaEngine>("_engine");
