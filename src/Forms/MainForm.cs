@@ -1109,8 +1109,9 @@ public sealed class MainForm : Form, ILuaHost
     {
         var def = BlockCatalog.Find(key);
         if (def == null) return;
-        _canvas!.AddBlock(new LuaBlock { Key = key }, true);
-        _lblBlockInfo.Text = "已添加：" + def.Title;
+        var block = new LuaBlock { Key = key };
+        _canvas!.AddBlock(block, true);
+        _lblBlockInfo.Text = "已添加：" + BlockCatalog.RenderTitle(block);
     }
 
     static int CountBlocks(IEnumerable<LuaBlock> blocks)
