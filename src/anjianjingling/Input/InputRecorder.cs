@@ -18,12 +18,6 @@ public sealed class InputRecorder
     }
 
     private static readonly string[] ModOrder = { "Ctrl", "Alt", "Shift", "Win" };
-    private static readonly Dictionary<uint, string> KeyNames = new()
-    {
-        [0x0D] = "ENTER", [0x20] = "SPACE", [0x09] = "TAB", [0x1B] = "ESC", [0x08] = "BACKSPACE", [0x2E] = "DELETE",
-        [0x2D] = "INSERT", [0x25] = "LEFT", [0x26] = "UP", [0x27] = "RIGHT", [0x28] = "DOWN", [0x24] = "HOME",
-        [0x23] = "END", [0x21] = "PAGEUP", [0x22] = "PAGEDOWN",
-    };
     // 美式键盘：VK 0xBA–0xC0、0xDB–0xDE 的字符，及数字键配 Shift 的字符
     private const string Oem = ";=,-./`[\\]'", OemShift = ":+<_>?~{|}\"", DigitShift = ")!@#$%^&*(";
 
@@ -138,7 +132,7 @@ public sealed class InputRecorder
         {
             >= 0x41 and <= 0x5A or >= 0x30 and <= 0x39 => ((char)vk).ToString(),
             >= 0x70 and <= 0x7B => "F" + (vk - 0x6F),
-            _ => KeyNames.TryGetValue(vk, out var n) ? n : null,
+            _ => KeyboardInput.Named.FirstOrDefault(p => p.Value == vk).Key,   // 首个即正式键名（ENTER、ESC…）
         };
         // 字符聚合：连续的可打印字符并成一句 typeText；没有键名的字符（标点）总是写成文本
         if (c != '\0' && (SmartText || name == null))

@@ -5,7 +5,7 @@ namespace anjianjingling.Input;
 /// <summary>键盘注入：键名 → 虚拟键码，SendInput 按下/弹起；文本走 KEYEVENTF_UNICODE（不受输入法影响）。</summary>
 public sealed class KeyboardInput
 {
-    private static readonly Dictionary<string, ushort> Named = new()
+    internal static readonly Dictionary<string, ushort> Named = new()
     {
         ["ENTER"] = 0x0D, ["SPACE"] = 0x20, ["TAB"] = 0x09, ["ESC"] = 0x1B, ["BACKSPACE"] = 0x08, ["DELETE"] = 0x2E,
         ["INSERT"] = 0x2D, ["LEFT"] = 0x25, ["UP"] = 0x26, ["RIGHT"] = 0x27, ["DOWN"] = 0x28, ["HOME"] = 0x24,
