@@ -44,11 +44,7 @@ public sealed class BrowserTests(MainFormFixture app)
 
     private string Js(string code) { try { return Host.BrowserExecJs(code); } catch (Exception) { return ""; } }
 
-    private static void Until(Func<bool> ok)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!ok()) { Assert.True(DateTime.UtcNow < end, "等待超时"); Thread.Sleep(100); }
-    }
+    static void WaitFor(Func<bool> ok) => Assert.True(MainFormFixture.Until(ok, 20000), "等待超时");
 
     [Fact]
     public void BrowserIsReadyAfterStart() => Assert.Equal("2", Host.BrowserExecJs("1+1"));
@@ -60,7 +56,7 @@ public sealed class BrowserTests(MainFormFixture app)
         var tabs = app.Field<TabControl>("_detailTabs");
         var web = app.Field<Control>("_web");
         string Text() => app.Ui(() => url.Text);
-        void Go(string u) { app.Ui(() => { url.Text = u; app.Call("NavigateUrl"); url.Text = ""; }); Until(() => Text() == u); }
+        void Go(string u) { app.Ui(() => { url.Text = u; app.Call("NavigateUrl"); url.Text = ""; }); WaitFor(() => Text() == u); }
         void Press(string b) => app.Ui(() => url.Parent.Controls.OfType<Button>().First(x => x.Text == b).PerformClick());
         var old = app.Ui(() => tabs.SelectedIndex);
         app.Ui(() => tabs.SelectedIndex = 3);
@@ -69,19 +65,19 @@ public sealed class BrowserTests(MainFormFixture app)
             Go(Base + "form");
             Go(Base + "b");
             Press("←");
-            Until(() => Text() == Base + "form");
+            WaitFor(() => Text() == Base + "form");
             // 控件画出页面截图：表单页的绿色背景
-            Until(() => app.Ui(() =>
+            WaitFor(() => app.Ui(() =>
             {
                 using var bmp = new Bitmap(web.Width, web.Height);
                 web.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
                 return bmp.GetPixel(bmp.Width / 2, bmp.Height - 5).ToArgb() == Color.FromArgb(0, 192, 0).ToArgb();
             }));
             Press("→");
-            Until(() => Text() == Base + "b" && Js("document.title") == "第二页");
+            WaitFor(() => Text() == Base + "b" && Js("document.title") == "第二页");
             Js("document.title='改过'");
             Press("⟳");
-            Until(() => Js("document.title") == "第二页");
+            WaitFor(() => Js("document.title") == "第二页");
         }
         finally { app.Ui(() => tabs.SelectedIndex = old); }
     }
@@ -108,12 +104,12 @@ public sealed class BrowserTests(MainFormFixture app)
         Host.BrowserOpen(Base + "form");
         Host.BrowserOpen(Base + "b");
         Host.BrowserBack();
-        Until(() => Js("document.title") == "表单页");
+        WaitFor(() => Js("document.title") == "表单页");
         Host.BrowserForward();
-        Until(() => Js("document.title") == "第二页");
+        WaitFor(() => Js("document.title") == "第二页");
         Js("document.title='改过'");
         Host.BrowserReload();
-        Until(() => Js("document.title") == "第二页");
+        WaitFor(() => Js("document.title") == "第二页");
     }
 
     [Fact]

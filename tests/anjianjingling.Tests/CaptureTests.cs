@@ -4,6 +4,8 @@ using System.Text.RegularExpressions;
 using anjianjingling.Capture;
 using anjianjingling.Forms;
 
+using static anjianjingling.Tests.MainFormFixture;
+
 namespace anjianjingling.Tests;
 
 [Collection("MainForm")]
@@ -46,7 +48,7 @@ public sealed class CaptureTests(MainFormFixture app)
         app.Call("StartCapture", [null]);
         Assert.True(app.WaitLog("正在录像中"));
         Assert.Contains("录制中", app.Ui(() => { app.Call("UpdateCapStatus"); return app.Field<Label>("_lblCapState").Text; }));
-        app.Ui(() => Raise(Buttons(app.Form).First(b => b.Text == "停止录像"), "OnClick", EventArgs.Empty));
+        app.Ui(() => Raise(FindButton(app.Form, "停止录像"), "OnClick", EventArgs.Empty));
         Assert.True(app.WaitLog("录屏完成"));
         int n = Rec.FrameCount;
         Assert.Contains($"（{n} 帧）", app.LogText);
@@ -71,7 +73,6 @@ public sealed class CaptureTests(MainFormFixture app)
         File.Delete(Rec.OutputPath!);
     }
 
-    static IEnumerable<Button> Buttons(Control c) => c.Controls.OfType<Button>().Concat(c.Controls.Cast<Control>().SelectMany(Buttons));
 
     [Fact]
     public void ClipShotSavesDraggedRegionClampedToScreenAndEscSavesNothing()

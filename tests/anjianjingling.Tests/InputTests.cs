@@ -14,11 +14,7 @@ public sealed class InputTests(MainFormFixture app)
     string[] Seen => _seen.ToArray();
     void E(string s) => _seen.Enqueue(s);
 
-    static void Poll(Func<bool> ok, string what)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(15); !ok(); Thread.Sleep(50))
-            Assert.True(DateTime.UtcNow < end, what);
-    }
+    static void Poll(Func<bool> ok, string what) => Assert.True(MainFormFixture.Until(ok, 15000), what);
 
     bool HasWindow(string title) => Host.ListWindows().Any(t => t.Contains(title));
 

@@ -42,16 +42,20 @@ public sealed class MainFormFixture : IDisposable
     public void ClearLog() => Ui(() => { Call("FlushLog"); Field<RichTextBox>("_logBox").Clear(); });
 
     /// <summary>等待日志里出现某段文字。</summary>
-    public bool WaitLog(string text, int timeoutMs = 10000)
+    public bool WaitLog(string text, int timeoutMs = 10000) => Until(() => LogText.Contains(text), timeoutMs);
+
+    /// <summary>轮询直到条件成立；超时返回 false。</summary>
+    public static bool Until(Func<bool> ok, int timeoutMs = 10000)
     {
-        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (DateTime.UtcNow < end)
-        {
-            if (LogText.Contains(text)) return true;
-            Thread.Sleep(50);
-        }
+        for (var end = DateTime.UtcNow.AddMilliseconds(timeoutMs); DateTime.UtcNow < end; Thread.Sleep(50))
+            if (ok()) return true;
         return false;
     }
+
+    /// <summary>在控件树里按文字找按钮。</summary>
+    public static Button FindButton(Control root, string text) =>
+        root.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Trim() == text)
+        ?? root.Controls.Cast<Control>().Select(c => FindButton(c, text)).FirstOrDefault(b => b != null)!;
 
     public void Dispose()
     {

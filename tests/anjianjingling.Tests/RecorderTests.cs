@@ -6,22 +6,13 @@ using anjianjingling.Input;
 using anjianjingling.Lua;
 using anjianjingling.Native;
 
+using static anjianjingling.Tests.MainFormFixture;
+
 namespace anjianjingling.Tests;
 
 [Collection("MainForm")]
 public sealed class RecorderTests(MainFormFixture app)
 {
-    static bool Poll(Func<bool> ok, int ms = 10000)
-    {
-        for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(50))
-            if (ok()) return true;
-        return false;
-    }
-
-    static Button Btn(Control root, string text) =>
-        root.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Trim() == text)
-        ?? root.Controls.Cast<Control>().Select(c => Btn(c, text)).FirstOrDefault(b => b != null)!;
-
     [Fact]
     public void RecordToggleTurnsDisplayInputIntoLuaThatFillsRunsAndClears()
     {
@@ -38,7 +29,7 @@ public sealed class RecorderTests(MainFormFixture app)
             return box.PointToScreen(new Point(30, 8));
         });
         app.Call("ToggleRecord");
-        Assert.True(Poll(() => app.Ui(() => label.Text.Contains("录制中") && Btn(app.Form, "■ 停止录制 (F12)") != null)));
+        Assert.True(Until(() => app.Ui(() => label.Text.Contains("录制中") && FindButton(app.Form, "■ 停止录制 (F12)") != null)));
         host.MouseClick("left", p.X, p.Y);
         host.MouseWheel(-2);
         host.KeyPress("H");
@@ -46,7 +37,7 @@ public sealed class RecorderTests(MainFormFixture app)
         Thread.Sleep(400);
         host.HotKey("Ctrl+A");
         // 预览框有焦点：看到全选就说明最后一个键已经过了 X 服务器
-        Assert.True(Poll(() => app.Ui(() => box.Text == "hi" && box.SelectionLength == 2)));
+        Assert.True(Until(() => app.Ui(() => box.Text == "hi" && box.SelectionLength == 2)));
         app.Call("ToggleRecord");
 
         var text = app.Ui(() => box.Text);
@@ -58,14 +49,14 @@ public sealed class RecorderTests(MainFormFixture app)
         Assert.Null(app.Field<LuaEngine>("_engine").Validate(text));
         Assert.DoesNotContain(BlockCatalog.FromLua(text), b => b.Key == "lua");
 
-        app.Ui(() => Btn(box.Parent!, "填入当前任务 →").PerformClick());
+        app.Ui(() => FindButton(box.Parent!, "填入当前任务 →").PerformClick());
         Assert.Equal(text.Replace("\r", ""), app.Ui(() => editor.Script.Replace("\r", "")));
         app.Ui(() => { editor.Script = old; tabs.SelectedIndex = 2; box.Focus(); });
         app.ClearLog();
-        app.Ui(() => Btn(box.Parent!, "▶ 直接运行").PerformClick());
+        app.Ui(() => FindButton(box.Parent!, "▶ 直接运行").PerformClick());
         Assert.True(app.WaitLog("脚本执行完毕"));
-        Assert.True(Poll(() => app.Ui(() => box.TextLength == text.Length + 2)));   // 重放：点进预览框，输入了 hi
-        app.Ui(() => Btn(box.Parent!, "清空").PerformClick());
+        Assert.True(Until(() => app.Ui(() => box.TextLength == text.Length + 2)));   // 重放：点进预览框，输入了 hi
+        app.Ui(() => FindButton(box.Parent!, "清空").PerformClick());
         Assert.Equal("", app.Ui(() => box.Text));
         app.Ui(() => { app.Field<NumericUpDown>("_numRecDelay").Value = 2000; tabs.SelectedIndex = 0; });
     }

@@ -4,6 +4,8 @@ using anjianjingling.Forms;
 using anjianjingling.Lua;
 using anjianjingling.Native;
 
+using static anjianjingling.Tests.MainFormFixture;
+
 namespace anjianjingling.Tests;
 
 [Collection("MainForm")]
@@ -37,13 +39,6 @@ public sealed class ScriptTests(MainFormFixture app)
                 app.Field<ListBox>("_taskList").SelectedItem = cur;
             });
         }
-    }
-
-    static bool Until(Func<bool> ok, int ms = 10000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!ok()) { if (sw.ElapsedMilliseconds > ms) return false; Thread.Sleep(20); }
-        return true;
     }
 
     string[] Lines() { app.Call("FlushLog"); return app.LogText.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray(); }

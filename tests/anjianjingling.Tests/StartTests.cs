@@ -2,6 +2,8 @@ using anjianjingling.Forms;
 using anjianjingling.Lua;
 using System.ComponentModel;
 
+using static anjianjingling.Tests.MainFormFixture;
+
 namespace anjianjingling.Tests;
 
 [Collection("MainForm")]
@@ -10,10 +12,6 @@ public sealed class StartTests(MainFormFixture app)
     BindingList<LuaTask> Tasks => app.Field<BindingList<LuaTask>>("_tasks");
     LuaTask? Current => app.Field<LuaTask?>("_current");
     LuaEditor Editor => app.Field<LuaEditor>("_editor");
-
-    static Button FindButton(Control root, string text) =>
-        root.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Trim() == text)
-        ?? root.Controls.Cast<Control>().Select(c => FindButton(c, text)).FirstOrDefault(b => b != null)!;
 
     [Fact]
     public void MainWindowOpensWithDemoTaskSelected()

@@ -61,14 +61,10 @@ public sealed class VisionTests(MainFormFixture app) : IDisposable
             f.Bounds = new(X0, Y0, 160, 100);
             return f;
         });
-        Until(() => Host.ColorAt(X0 + 35, Y0 + 55) == "FAFBFC");
+        WaitFor(() => Host.ColorAt(X0 + 35, Y0 + 55) == "FAFBFC");
     }
 
-    static void Until(Func<bool> ok)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!ok()) { Assert.True(DateTime.UtcNow < end, "等待超时"); Thread.Sleep(50); }
-    }
+    static void WaitFor(Func<bool> ok) => Assert.True(MainFormFixture.Until(ok, 20000), "等待超时");
 
     public void Dispose()
     {
@@ -127,7 +123,7 @@ public sealed class VisionTests(MainFormFixture app) : IDisposable
         app.ClearLog();
         var run = Task.Run(() => app.Call("TestFindImage"));
         Form? dlg = null; // Mono 的 OpenFileDialog 是托管窗体：填文件名，按“打开”
-        Until(() => (dlg = app.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.AcceptButton != null))) != null);
+        WaitFor(() => (dlg = app.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.AcceptButton != null))) != null);
         app.Ui(() =>
         {
             dlg!.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
