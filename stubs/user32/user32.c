@@ -1,7 +1,7 @@
 /* user32.dll 的替身（stand-in for user32.dll on X11）：非 Windows 构建时编译成 libuser32.so 放在 exe 旁，
  * Mono 的 [DllImport("user32.dll")] 加载它。项目导入的 user32 入口交给 X11 / XTest（$DISPLAY）：
- * 光标、SendInput 键鼠注入、顶层窗口枚举与激活；RegisterHotKey 只应答（X 无法把 WM_HOTKEY 投给 Mono 窗口）。
- * 三个钩子函数在 hooks.c；这里导出 VK ↔ keysym 对照给它用。 */
+ * 光标、SendInput 键鼠注入、顶层窗口枚举与激活。
+ * 三个钩子函数在 hooks.c，热键与 SendMessage 在 messages.c；这里导出 VK ↔ keysym 对照给它们用。 */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/XKBlib.h>
@@ -335,9 +335,3 @@ int SetForegroundWindow(intptr_t hwnd)
     UNLOCK;
     return 1;
 }
-
-/* ---------- 只应答的入口 ---------- */
-int RegisterHotKey(intptr_t hwnd, int id, unsigned mods, unsigned vk) { return 1; }
-int UnregisterHotKey(intptr_t hwnd, int id) { return 1; }
-intptr_t SendMessageW(intptr_t hwnd, unsigned msg, intptr_t w, intptr_t l) { return 0; }
-intptr_t SendMessage(intptr_t hwnd, unsigned msg, intptr_t w, intptr_t l) { return 0; }

@@ -1,7 +1,6 @@
 using anjianjingling.Forms;
 using anjianjingling.Input;
 using anjianjingling.Lua;
-using System.Reflection;
 
 namespace anjianjingling.Tests;
 
@@ -128,37 +127,40 @@ public sealed class InputTests(MainFormFixture app)
     }
 
     [Fact]
-    public void HotkeyMessagesRunTheirHandlersAndTaskHotkeysRebind()
+    public void HotkeysPressedAnywhereRunTheirHandlersAndTaskHotkeysRebind()
     {
-        var demo = app.Field<LuaTask?>("_current");
+        var demo = app.Field<LuaTask?>("_current")!;
         var engine = app.Field<LuaEngine>("_engine");
-        var bound = app.Field<Dictionary<int, LuaTask>>("_taskHotkeys");
-        void Key(int id) => app.Ui(() => app.Form.GetType().GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(app.Form, new object[] { Message.Create(app.Form.Handle, 0x0312, (IntPtr)id, IntPtr.Zero) }));
+        void Idle() => Poll(() => engine.State == LuaState.Idle, "未停");
         app.Call("AddTask");
         var t = app.Field<LuaTask?>("_current")!;
-        app.Ui(() => { Editor.Script = "delay(8000)"; app.Field<ComboBox>("_cboHotkey").SelectedItem = "F5"; });
+        app.Ui(() => { demo.Enabled = false; Editor.Script = "delay(8000)"; app.Field<ComboBox>("_cboHotkey").SelectedItem = "F5"; });
         app.ClearLog();
-        Key(bound.Single(p => p.Value == t).Key);
-        Assert.True(app.WaitLog("运行任务：" + t.Name));
-        Key(100); // F8：已在运行
-        Assert.True(app.WaitLog("已有脚本在运行"));
-        Key(101);
+        Host.KeyPress("F8"); // 启动队列：只勾选了新任务
+        Assert.True(app.WaitLog("开始任务 1/1：" + t.Name), app.LogText);
+        Host.KeyPress("F9");
         Poll(() => engine.State == LuaState.Paused, "F9 暂停");
-        Key(101);
+        Host.KeyPress("F9");
         Poll(() => engine.State == LuaState.Running, "F9 继续");
-        Key(102);
+        Host.KeyPress("F10");
         Assert.True(app.WaitLog("■ 脚本已停止"));
+        Idle();
+        Host.KeyPress("F5");
+        Assert.True(app.WaitLog("运行任务：" + t.Name));
+        Host.KeyPress("F10");
+        Idle();
         app.Ui(() => app.Field<ComboBox>("_cboHotkey").SelectedItem = "无");
-        Assert.DoesNotContain(t, bound.Values);
-        Key(104); // F12 开始/停止录制
-        Key(104);
+        app.ClearLog();
+        Host.KeyPress("F5"); // 已解绑：不再运行任务（它先于 F12 到）
+        Host.KeyPress("F12"); // 开始/停止录制
+        Host.KeyPress("F12");
         Assert.True(app.WaitLog("录制结束"), app.LogText);
-        app.Form.BeginInvoke(new Action(() => Key(103))); // F11 框选截图（模态）
+        Assert.DoesNotContain("运行任务", app.LogText);
+        Host.KeyPress("F11"); // 框选截图（模态）
         Poll(() => app.Ui(() => Application.OpenForms.OfType<OverlayForm>().Any()), "F11");
         app.Ui(() => Application.OpenForms.OfType<OverlayForm>().Single().Close());
         app.Call("DeleteTask");
-        app.Ui(() => app.Field<ListBox>("_taskList").SelectedItem = demo);
+        app.Ui(() => { demo.Enabled = true; app.Field<ListBox>("_taskList").SelectedItem = demo; });
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using anjianjingling.Forms;
 using anjianjingling.Lua;
 using System.ComponentModel;
+using System.Reflection;
 
 using static anjianjingling.Tests.MainFormFixture;
 
@@ -87,6 +88,18 @@ public sealed class StartTests(MainFormFixture app)
         app.Ui(() => FindButton(app.Form, "插入示例").PerformClick());
         Assert.Equal(size, app.Ui(() => Editor.Inner.Font.Size));
         Assert.StartsWith("-- 按键精灵", app.Ui(() => Current!.Script));
+        // 行号边栏问的第一可见行：滚到末尾后不是 0，回到开头是 0
+        const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;
+        var ask = typeof(LuaEditor).GetMethod("SendMessage", S)!;
+        var msg = typeof(LuaEditor).GetField("EM_GETFIRSTVISIBLELINE", S)!.GetValue(null)!;
+        int Top(int at) => app.Ui(() =>
+        {
+            Editor.Inner.Select(at, 0);
+            Editor.Inner.ScrollToCaret();
+            return (int)(IntPtr)ask.Invoke(null, new object[] { Editor.Inner.Handle, msg, IntPtr.Zero, IntPtr.Zero })!;
+        });
+        Assert.True(Top(app.Ui(() => Editor.Inner.TextLength)) > 0);
+        Assert.Equal(0, Top(0));
     }
 
     [Fact]

@@ -11,8 +11,7 @@ public sealed class LuaEditor : UserControl
 
     [DllImport("user32.dll")] private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
     private const int WM_SETREDRAW = 0x000B;
-    private const int WM_USER = 0x0400;
-    private const int EM_GETFIRSTVISIBLELINE = WM_USER + 14;
+    private const int EM_GETFIRSTVISIBLELINE = 0x00CE;
 
     private readonly System.Windows.Forms.RichTextBox _rtb = new();
     private readonly Panel _gutter = new();
