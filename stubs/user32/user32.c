@@ -6,7 +6,10 @@
 #include <X11/Xutil.h>
 #include <X11/XKBlib.h>
 #include <X11/keysym.h>
+#include <X11/Xproto.h>
 #include <X11/extensions/XTest.h>
+#include <X11/extensions/record.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -139,16 +142,92 @@ static KeyCode on_keyboard(KeySym ks, int *level1)
     return 0;
 }
 
+/* 借来的键码要等目标查过上次发在它上面的键才能改映射。Xlib 读到映射通知只记下「待取」，到查键时（Xt 程序如 xterm
+ * 分派每个 MappingNotify 时也会）才向服务器取映射（XkbGetMap / GetKeyboardMapping），取到的是那一刻的映射：目标还没
+ * 处理完的旧键会按新映射查。所以改映射后、下次改之前，用 XRecord 看焦点窗口所属的程序：等它取过这次改后的映射，
+ * 且 10 ms 不再取（收到的映射通知都处理完了，之前的键也就查过了）；不取映射的程序最多等 250 ms。 */
+static Display *rec;                           /* XRecord 数据连接，第一次借键码时打开，之后一直留着 */
+static int rec_state;                          /* 0 未开 1 在截取 -1 不可用 */
+static unsigned long changed, seen, fetched;   /* 本连接改映射次数；XRecord 已看到的次数；目标取映射时已看到的次数 */
+static long fetch_at;                          /* 目标最近一次取映射的时刻（ms） */
+static XID target;                             /* 焦点窗口所属程序的资源号基址 */
+static XErrorHandler rec_prev;
+#define ID_BASE (((_XPrivDisplay)dpy)->private3)   /* Xlibint.h 里的 resource_base / resource_mask */
+#define ID_MASK (((_XPrivDisplay)dpy)->private4)
+
+static long now_ms(void) { struct timespec t; clock_gettime(CLOCK_MONOTONIC, &t); return t.tv_sec * 1000L + t.tv_nsec / 1000000; }
+
+static int rec_error(Display *d, XErrorEvent *e) { return d == rec ? 0 : rec_prev ? rec_prev(d, e) : 0; }
+
+static void on_request(XPointer unused, XRecordInterceptData *d)
+{
+    (void)unused;
+    const unsigned char *r = d->data;
+    if (d->category == XRecordStartOfData) rec_state = 1;
+    else if (d->category == XRecordFromClient && r) {
+        if (r[0] == X_ChangeKeyboardMapping) seen += d->id_base == ID_BASE;
+        else if (d->id_base == target) { fetched = seen; fetch_at = now_ms(); }
+    }
+    XRecordFreeData(d);
+}
+
+/* 处理 XRecord 送来的数据，直到截取已开始、目标取过上次改后的映射且已 10 ms 不再取，或超时 */
+static void rec_wait(int timeout)
+{
+    for (long end = now_ms() + timeout, now; XRecordProcessReplies(rec), (now = now_ms()) < end; ) {
+        long left = rec_state < 1 || fetched != changed ? end - now : fetch_at + 10 - now;
+        if (left <= 0) break;
+        struct pollfd p = { ConnectionNumber(rec), POLLIN, 0 };
+        poll(&p, 1, (int)left);
+    }
+}
+
+/* 截取各程序取键盘映射的请求（和本连接改映射的请求，用来定先后） */
+static void rec_start(void)
+{
+    int v, m, op, e;
+    rec_state = -1;
+    if (!XRecordQueryVersion(dpy, &v, &m) || !(rec = XOpenDisplay(NULL))) return;
+    rec_prev = XSetErrorHandler(rec_error);
+    XRecordRange *r[2] = { XRecordAllocRange(), XRecordAllocRange() };
+    r[0]->core_requests.first = X_ChangeKeyboardMapping;
+    r[0]->core_requests.last = X_GetKeyboardMapping;
+    int n = XQueryExtension(dpy, "XKEYBOARD", &op, &e, &e) ? 2 : 1;
+    r[1]->ext_requests.ext_major.first = r[1]->ext_requests.ext_major.last = op;
+    r[1]->ext_requests.ext_minor.first = r[1]->ext_requests.ext_minor.last = X_kbGetMap;
+    XRecordClientSpec all = XRecordAllClients;
+    XRecordContext ctx = XRecordCreateContext(dpy, 0, &all, 1, r, n);
+    XFree(r[0]); XFree(r[1]);
+    XSync(dpy, False);
+    rec_state = 0;
+    if (ctx && XRecordEnableContextAsync(rec, ctx, on_request, NULL)) rec_wait(1000);
+    if (rec_state != 1) rec_state = -1;
+}
+
+/* 键盘事件将送去的窗口（焦点，或焦点为根/PointerRoot 时指针下最深的窗口）所属程序的资源号基址，没有为 0 */
+static XID focus_client(void)
+{
+    Window w, r, c; int rev, x; unsigned m;
+    XGetInputFocus(dpy, &w, &rev);
+    if (w == PointerRoot || w == root)
+        for (w = root; XQueryPointer(dpy, w, &r, &c, &x, &x, &x, &x, &m) && c; w = c) {}
+    return w == None || w == root ? 0 : w & ~ID_MASK;
+}
+
 /* 键盘上没有的 keysym：借一个空键码映射上去（轮流借用，已映射的直接复用） */
 static KeyCode borrow(KeySym ks)
 {
     for (int i = 0; i < nspare; i++) if (spare_ks[i] == ks) return spare[i];
     if (!nspare) return 0;
+    if (!rec_state) rec_start();
+    if (rec_state > 0 && target) rec_wait(250);
     int i = next_spare++ % nspare;
     KeySym syms[2] = { ks, ks };
     XChangeKeyboardMapping(dpy, spare[i], 2, syms, 1);
     spare_ks[i] = ks;
     XSync(dpy, False);
+    changed++;
+    target = focus_client();
     return spare[i];
 }
 

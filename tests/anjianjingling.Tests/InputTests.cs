@@ -102,10 +102,13 @@ public sealed class InputTests(MainFormFixture app)
         Plugin("窗口列表");
         Assert.True(app.WaitLog("- 记事本  [0x"), app.LogText);
         Assert.True(Host.ActivateWindow("记事本"));
+        // 64 个不同的汉字和一行中英混排：借来的键码轮流改映射，每个字都要原样到达
+        const string more = "\n天地玄黄宇宙洪荒日月盈昃辰宿列张寒来暑往秋收冬藏闰余成岁律吕调阳云腾致雨露结为霜金生丽水玉出昆冈剑号巨阙珠称夜光果珍李柰菜重芥姜\n第一行：你好，世界 ABC 123";
+        Host.TypeText(more);
         Host.KeyPress("ENTER");
         Host.HotKey("Ctrl+D");
         Poll(() => !HasWindow("记事本"), "记事本未关闭");
-        Assert.Equal("你好，这是按键精灵自动输入的文字\naaaaa\n", File.ReadAllText(typed));
+        Assert.Equal("你好，这是按键精灵自动输入的文字\naaaaa" + more + "\n", File.ReadAllText(typed));
         Assert.False(Host.ActivateWindow("记事本"));
         Assert.True(app.WaitLog("未找到窗口：记事本"));
     }
