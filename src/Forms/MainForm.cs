@@ -384,6 +384,7 @@ public sealed class MainForm : Form, ILuaHost
         }
         RefreshCount();
         _tasks.ListChanged += (s, e) => { RefreshTaskList(); RefreshCount(); RebindTaskHotkeys(); };
+        _taskList.Invalidated += (s, e) => RefreshCount();   // 勾选（列表里的框或「启用」）只重画列表，不发 ListChanged
 
         pane.Controls.Add(_taskList);
         pane.Controls.Add(footer);
@@ -668,6 +669,7 @@ public sealed class MainForm : Form, ILuaHost
 
         _txtRecPreview = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Both, WordWrap = false,
                                        Font = new Font("Consolas", 10f), BackColor = Color.FromArgb(252, 253, 255), BorderStyle = BorderStyle.FixedSingle };
+        _txtRecPreview.SizeChanged += (s, e) => recGroup.PerformLayout();   // Mono 建句柄时把多行框缩回一行高：重新铺满
         recGroup.Controls.Add(_txtRecPreview);
         recGroup.Controls.Add(recActions);
         recGroup.Controls.Add(recOpt);

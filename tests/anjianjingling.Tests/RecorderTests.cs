@@ -28,6 +28,7 @@ public sealed class RecorderTests(MainFormFixture app)
             app.Field<NumericUpDown>("_numRecDelay").Value = 200;
             return box.PointToScreen(new Point(30, 8));
         });
+        Assert.True(Until(() => app.Ui(() => box.Height > 6 * box.Font.Height)));   // 预览框铺满选项与按钮之间
         app.Call("ToggleRecord");
         Assert.True(Until(() => app.Ui(() => label.Text.Contains("录制中") && FindButton(app.Form, "■ 停止录制 (F12)") != null)));
         host.MouseClick("left", p.X, p.Y);
@@ -46,6 +47,7 @@ public sealed class RecorderTests(MainFormFixture app)
             Assert.Contains(line, text);
         Assert.All(Regex.Matches(text, @"delay\((\d+)\)").Cast<Match>(), m => Assert.InRange(int.Parse(m.Groups[1].Value), 1, 200));
         Assert.Equal($"已停止，生成 {text.Split('\n').Length} 行", app.Ui(() => label.Text));
+        Assert.True(app.Ui(() => box.GetPositionFromCharIndex(box.GetFirstCharIndexFromLine(3)).Y + box.Font.Height < box.ClientSize.Height));   // 看得到前几行
         Assert.Null(app.Field<LuaEngine>("_engine").Validate(text));
         Assert.DoesNotContain(BlockCatalog.FromLua(text), b => b.Key == "lua");
 

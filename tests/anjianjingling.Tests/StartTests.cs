@@ -13,6 +13,9 @@ public sealed class StartTests(MainFormFixture app)
     BindingList<LuaTask> Tasks => app.Field<BindingList<LuaTask>>("_tasks");
     LuaTask? Current => app.Field<LuaTask?>("_current");
     LuaEditor Editor => app.Field<LuaEditor>("_editor");
+    ILuaHost Host => app.Form;
+    string Footer => app.Ui(() => app.Field<ListBox>("_taskList").Parent!.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Label>()).Single(l => l.Text.StartsWith("共")).Text);
+    string Counted => $"共 {Tasks.Count} 个任务 · 已勾选 {Tasks.Count(t => t.Enabled)} 个";
 
     [Fact]
     public void MainWindowOpensWithDemoTaskSelected()
@@ -40,6 +43,11 @@ public sealed class StartTests(MainFormFixture app)
         });
         Assert.Equal(("改名", 3, 200, true, false, "F3"),
             (added.Name, added.LoopCount, added.IntervalMs, added.Infinite, added.Enabled, added.Hotkey));
+        Assert.Equal(Counted, Footer);
+        var list = app.Field<ListBox>("_taskList");
+        var box = app.Ui(() => list.PointToScreen(new Point(list.ClientSize.Width - 22, 48 * Tasks.IndexOf(added) + 26)));
+        Host.MouseClick("left", box.X, box.Y);   // 列表里的勾
+        Assert.True(Until(() => added.Enabled && Footer == Counted));
 
         app.Call("DuplicateTask");
         var copy = app.Ui(() => Current)!;
@@ -80,14 +88,33 @@ public sealed class StartTests(MainFormFixture app)
             Editor.Inner.Select(13, 0);
         });
         Assert.Equal("行 2, 列 2", app.Ui(() => app.Field<ToolStripStatusLabel>("_ssCaret").Text));
-        Assert.Equal(Color.FromArgb(175, 45, 130), app.Ui(() => { Editor.Inner.Select(0, 5); return Editor.Inner.SelectionColor; }));
+        Color Kw() => app.Ui(() => { Editor.Inner.Select(1, 3); var c = Editor.Inner.SelectionColor; Editor.Inner.Select(0, 0); return c; });
+        Assert.Equal(Color.FromArgb(175, 45, 130), Kw());
         var size = app.Ui(() => Editor.Inner.Font.Size);
+        Thread.Sleep(400);
         app.Ui(() => FindButton(app.Form, "A＋").PerformClick());
         Assert.Equal(size + 1, app.Ui(() => Editor.Inner.Font.Size));
+        Assert.True(Until(() => Kw() == Color.FromArgb(175, 45, 130)));   // 换字号后仍着色
         app.Ui(() => FindButton(app.Form, "A－").PerformClick());
+        // 打字、等着色、全选后改写，再让编辑器重画
+        app.Ui(() => { Editor.Script = ""; Editor.FocusEditor(); });
+        Host.TypeText("x = 1");
+        Thread.Sleep(400);
+        Host.HotKey("Ctrl+A");
+        Host.TypeText("y");
+        Assert.True(Until(() => app.Ui(() => { Editor.Inner.Refresh(); return Editor.Script == "y"; })));
         app.Ui(() => FindButton(app.Form, "插入示例").PerformClick());
         Assert.Equal(size, app.Ui(() => Editor.Inner.Font.Size));
         Assert.StartsWith("-- 按键精灵", app.Ui(() => Current!.Script));
+
+        // 示例脚本第 2 行行尾之后点一下再打字：字留在第 2 行末
+        Thread.Sleep(500);
+        var p = app.Ui(() => Editor.Inner.PointToScreen(new Point(Editor.Inner.ClientSize.Width - 40, Editor.Inner.GetPositionFromCharIndex(Editor.Inner.GetFirstCharIndexFromLine(1)).Y + 6)));
+        Host.MouseClick("left", p.X, p.Y);
+        Host.TypeText("XY");
+        Assert.True(Until(() => app.Ui(() => Editor.Script.Split('\n')[1].TrimEnd('\r').EndsWith("录制操作XY")
+            && app.Field<ToolStripStatusLabel>("_ssCaret").Text == "行 2, 列 51")), app.Ui(() => Editor.Script));
+        app.Ui(() => FindButton(app.Form, "插入示例").PerformClick());
         // 行号边栏问的第一可见行：滚到末尾后不是 0，回到开头是 0
         const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;
         var ask = typeof(LuaEditor).GetMethod("SendMessage", S)!;

@@ -39,6 +39,7 @@ public sealed class LuaEditor : UserControl
         _rtb.HideSelection = false;
         _rtb.VScroll += (_, _) => _gutter.Invalidate();
         _rtb.HScroll += (_, _) => _gutter.Invalidate();
+        _rtb.FontChanged += (_, _) => { _hlTimer.Stop(); _hlTimer.Start(); _gutter.Invalidate(); };   // Mono 换字号时丢掉颜色：稍后重新着色，行号按新行高重画
         _rtb.TextChanged += (_, _) =>
         {
             _hlTimer.Stop(); _hlTimer.Start();
@@ -143,6 +144,7 @@ public sealed class LuaEditor : UserControl
     private static readonly Regex RxNumber = new(@"\b0x[0-9a-fA-F]+\b|\b\d+(\.\d+)?\b", RegexOptions.Compiled);   // 匹配数字
     private static readonly Regex RxKeyword = new(@"\b(and|break|do|else|elseif|end|false|for|function|goto|if|in|local|nil|not|or|repeat|return|then|true|until|while)\b", RegexOptions.Compiled);
     private static readonly Regex RxApi = new(@"\b(delay|delayRandom|moveTo|moveR|leftClick|rightClick|middleClick|doubleClick|wheel|drag|keyPress|keyDown|keyUp|hotkey|typeText|sayText|findImage|findColor|waitImage|exists|screenshot|colorAt|clipGet|clipSet|run|activate|log|stop|random|now|sleep|mouse|key|screen|win|sys|clip|browser)\b", RegexOptions.Compiled);
+    private static readonly Regex RxLine = new(@"[^\n]+", RegexOptions.Compiled);   // 一行的文字（不含换行）
     private static readonly Color CKeyword = Color.FromArgb(175, 45, 130);
     private static readonly Color CString = Color.FromArgb(20, 130, 80);
     private static readonly Color CComment = Color.FromArgb(140, 150, 165);
@@ -162,8 +164,7 @@ public sealed class LuaEditor : UserControl
             int selLen = _rtb.SelectionLength;
 
             SendMessage(_rtb.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
-            _rtb.SelectAll();
-            _rtb.SelectionColor = CPlain;
+            Paint(RxLine, CPlain, text);   // 全文先还原为普通色（逐行，见 Paint）
 
             Paint(RxNumber, CNumber, text);
             Paint(RxKeyword, CKeyword, text);
@@ -172,7 +173,7 @@ public sealed class LuaEditor : UserControl
             Paint(RxComment, CComment, text);
 
             _rtb.Select(selStart, selLen);
-            _rtb.SelectionColor = CPlain;
+            if (selStart + selLen < _rtb.TextLength) _rtb.SelectionColor = CPlain;   // 文末不设：Mono 会在文末留下空的着色段，删去全文后绘制越界
             SendMessage(_rtb.Handle, WM_SETREDRAW, 1, IntPtr.Zero);
             _rtb.Invalidate();
         }
@@ -185,8 +186,11 @@ public sealed class LuaEditor : UserControl
         foreach (System.Text.RegularExpressions.Match m in rx.Matches(text))
         {
             if (m.Length == 0) continue;
-            _rtb.Select(m.Index, m.Length);
-            _rtb.SelectionColor = color;
+            foreach (System.Text.RegularExpressions.Match p in RxLine.Matches(m.Value))   // 逐行着色：Mono 给含换行的选区着色后，点行尾会把光标放到换行之后
+            {
+                _rtb.Select(m.Index + p.Index, p.Length);
+                _rtb.SelectionColor = color;
+            }
         }
     }
 }
