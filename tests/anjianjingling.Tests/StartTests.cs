@@ -95,7 +95,6 @@ public sealed class StartTests(MainFormFixture app)
         app.Ui(() => FindButton(app.Form, "A＋").PerformClick());
         Assert.Equal(size + 1, app.Ui(() => Editor.Inner.Font.Size));
         Assert.True(Until(() => Kw() == Color.FromArgb(175, 45, 130)));   // 换字号后仍着色
-        app.Ui(() => FindButton(app.Form, "A－").PerformClick());
         // 打字、等着色、全选后改写，再让编辑器重画
         app.Ui(() => { Editor.Script = ""; Editor.FocusEditor(); });
         Host.TypeText("x = 1");
@@ -104,10 +103,12 @@ public sealed class StartTests(MainFormFixture app)
         Host.TypeText("y");
         Assert.True(Until(() => app.Ui(() => { Editor.Inner.Refresh(); return Editor.Script == "y"; })));
         app.Ui(() => FindButton(app.Form, "插入示例").PerformClick());
-        Assert.Equal(size, app.Ui(() => Editor.Inner.Font.Size));
         Assert.StartsWith("-- 按键精灵", app.Ui(() => Current!.Script));
 
-        // 示例脚本第 2 行行尾之后点一下再打字：字留在第 2 行末
+        // 示例脚本着色后换回字号，再在第 2 行行尾之后点一下打字：字留在第 2 行末
+        Thread.Sleep(500);
+        app.Ui(() => FindButton(app.Form, "A－").PerformClick());
+        Assert.Equal(size, app.Ui(() => Editor.Inner.Font.Size));
         Thread.Sleep(500);
         var p = app.Ui(() => Editor.Inner.PointToScreen(new Point(Editor.Inner.ClientSize.Width - 40, Editor.Inner.GetPositionFromCharIndex(Editor.Inner.GetFirstCharIndexFromLine(1)).Y + 6)));
         Host.MouseClick("left", p.X, p.Y);

@@ -39,7 +39,17 @@ public sealed class LuaEditor : UserControl
         _rtb.HideSelection = false;
         _rtb.VScroll += (_, _) => _gutter.Invalidate();
         _rtb.HScroll += (_, _) => _gutter.Invalidate();
-        _rtb.FontChanged += (_, _) => { _hlTimer.Stop(); _hlTimer.Start(); _gutter.Invalidate(); };   // Mono 换字号时丢掉颜色：稍后重新着色，行号按新行高重画
+        _rtb.FontChanged += (_, _) =>
+        {
+            // Mono 换字号时丢掉颜色，且逐行重设格式会在多色行的行尾之后留下空段（点行尾后打字落到下一行）：
+            // 原文重新填入（各行回到单段），保留选区与首个可见行；稍后重新着色，行号按新行高重画
+            int selStart = _rtb.SelectionStart, selLen = _rtb.SelectionLength, top = _rtb.GetCharIndexFromPosition(Point.Empty);
+            _rtb.SelectAll();
+            _rtb.SelectedText = _rtb.Text;
+            _rtb.ScrollToCaret(); _rtb.Select(top, 0); _rtb.ScrollToCaret();   // 先到文末再回到原首行，使它停在顶端
+            _rtb.Select(selStart, selLen);
+            _hlTimer.Stop(); _hlTimer.Start(); _gutter.Invalidate();
+        };
         _rtb.TextChanged += (_, _) =>
         {
             _hlTimer.Stop(); _hlTimer.Start();
