@@ -23,15 +23,15 @@ _Static_assert(sizeof(INPUT) == 40, "INPUT 布局须与 x64 的 C# 结构一致"
 
 /* 一个连接，多线程调用时用互斥量串行化 */
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
-static Display *dpy;
+static Display *dpy, *rec;     /* rec：XRecord 数据连接（见 borrow），第一次借键码时打开，之后一直留着 */
 static Window root;
 static XErrorHandler prev_handler;
 static KeyCode spare[64];     /* 键盘映射里空着的键码，轮流借来映射 Unicode 字符 */
 static KeySym spare_ks[64];
 static int nspare, next_spare;
 
-/* 本连接的错误（窗口已消失等）忽略，其他连接的交回原处理器 */
-static int on_error(Display *d, XErrorEvent *e) { return d == dpy ? 0 : prev_handler ? prev_handler(d, e) : 0; }
+/* 本文件两个连接的错误（窗口已消失等）忽略，其他连接的交回原处理器 */
+static int on_error(Display *d, XErrorEvent *e) { return d == dpy || d == rec ? 0 : prev_handler ? prev_handler(d, e) : 0; }
 
 static Display *X(void)
 {
@@ -146,18 +146,14 @@ static KeyCode on_keyboard(KeySym ks, int *level1)
  * 分派每个 MappingNotify 时也会）才向服务器取映射（XkbGetMap / GetKeyboardMapping），取到的是那一刻的映射：目标还没
  * 处理完的旧键会按新映射查。所以改映射后、下次改之前，用 XRecord 看焦点窗口所属的程序：等它取过这次改后的映射，
  * 且 10 ms 不再取（收到的映射通知都处理完了，之前的键也就查过了）；不取映射的程序最多等 250 ms。 */
-static Display *rec;                           /* XRecord 数据连接，第一次借键码时打开，之后一直留着 */
 static int rec_state;                          /* 0 未开 1 在截取 -1 不可用 */
 static unsigned long changed, seen, fetched;   /* 本连接改映射次数；XRecord 已看到的次数；目标取映射时已看到的次数 */
 static long fetch_at;                          /* 目标最近一次取映射的时刻（ms） */
 static XID target;                             /* 焦点窗口所属程序的资源号基址 */
-static XErrorHandler rec_prev;
 #define ID_BASE (((_XPrivDisplay)dpy)->private3)   /* Xlibint.h 里的 resource_base / resource_mask */
 #define ID_MASK (((_XPrivDisplay)dpy)->private4)
 
 static long now_ms(void) { struct timespec t; clock_gettime(CLOCK_MONOTONIC, &t); return t.tv_sec * 1000L + t.tv_nsec / 1000000; }
-
-static int rec_error(Display *d, XErrorEvent *e) { return d == rec ? 0 : rec_prev ? rec_prev(d, e) : 0; }
 
 static void on_request(XPointer unused, XRecordInterceptData *d)
 {
@@ -188,7 +184,6 @@ static void rec_start(void)
     int v, m, op, e;
     rec_state = -1;
     if (!XRecordQueryVersion(dpy, &v, &m) || !(rec = XOpenDisplay(NULL))) return;
-    rec_prev = XSetErrorHandler(rec_error);
     XRecordRange *r[2] = { XRecordAllocRange(), XRecordAllocRange() };
     r[0]->core_requests.first = X_ChangeKeyboardMapping;
     r[0]->core_requests.last = X_GetKeyboardMapping;
