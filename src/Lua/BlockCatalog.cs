@@ -310,6 +310,7 @@ public static class BlockCatalog
         public LuaBlock Block = null!;
         public List<LuaBlock> ParentList = null!;   // 这个块自己写在哪个列表里（下一次关闭时回退到 if 外面去）
         public int Ends = 1;                         // 还剩几个 end 才算结束（findImage 那种 if do 合成一块 2）
+        public bool Verbatim;                        // 自定义代码自带的块（function / do / for … in）：它的 end 也原样保留
     }
 
     public static List<LuaBlock> FromLua(string code)
@@ -354,9 +355,10 @@ public static class BlockCatalog
                 }
             }
 
-            // end —— 专门用来闭合块结构（for/while/if/ifExists）
+            // end —— 专门用来闭合块结构（for/while/if/ifExists），自定义代码的 end 原样保留
             if (bare == "end")
             {
+                if (stack.Count > 0 && stack.Peek().Verbatim) into.Add(CustomOrNothing(raw));
                 if (stack.Count > 0)
                 {
                     stack.Peek().Ends--;
@@ -407,10 +409,11 @@ public static class BlockCatalog
             }
 
             // 先试识别结构标记（打开新块）
-            var mFor = Regex.Match(bare, @"^for\s+\w+\s*=\s*([^,]+?)\s*,\s*(.+?)\s+do$");
+            // 循环 N 次积木只写得出 for i = 1, N：别的起点或变量名留作自定义代码
+            var mFor = Regex.Match(bare, @"^for\s+i\s*=\s*1\s*,\s*(.+?)\s+do$");
             if (mFor.Success)
             {
-                var b = new LuaBlock { Key = "loopN", Values = { mFor.Groups[2].Value.Trim() } };
+                var b = new LuaBlock { Key = "loopN", Values = { mFor.Groups[1].Value.Trim() } };
                 into.Add(b);
                 stack.Push(new Frame { Block = b, ParentList = into });
                 into = b.Children;
@@ -454,16 +457,28 @@ public static class BlockCatalog
 
             // 纯变量赋值
             var mSet = Regex.Match(bare, @"^([A-Za-z_]\w*)\s*=\s*(.+)$");
-            if (mSet.Success)
+            if (mSet.Success && OpenEnds(bare) == 0)
             {
                 into.Add(new LuaBlock { Key = "varSet", Values = { mSet.Groups[1].Value, mSet.Groups[2].Value.Trim() } });
                 continue;
             }
 
-            into.Add(CustomOrNothing(raw));
+            var custom = CustomOrNothing(raw);
+            into.Add(custom);
+            int open = OpenEnds(bare);
+            if (open > 0) stack.Push(new Frame { Block = custom, ParentList = into, Ends = open, Verbatim = true });
+            for (; open < 0 && stack.Count > 0 && stack.Peek().Verbatim; open++)   // end) 之类闭合自定义代码的块
+                if (--stack.Peek().Ends <= 0) stack.Pop();
         }
 
         return root;
+    }
+
+    /// <summary>一行代码打开了几个要用 end 闭合的块（function / do / if 减去 end，字符串里的不算）。</summary>
+    private static int OpenEnds(string bare)
+    {
+        var code = Regex.Replace(bare, @"""(?:[^""\\]|\\.)*""|'(?:[^'\\]|\\.)*'", "");
+        return Regex.Matches(code, @"\b(?:function|do|if)\b").Count - Regex.Matches(code, @"\bend\b").Count;
     }
 
     private static LuaBlock CustomOrNothing(string line)

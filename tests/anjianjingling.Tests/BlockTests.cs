@@ -122,6 +122,10 @@ public sealed class BlockTests(MainFormFixture app) : IDisposable
         Assert.Equal(lua, BlockCatalog.ToLua(blocks).Replace("\r", ""));
         var json = BlockCatalog.ToJson(blocks);
         Assert.Equal(json, BlockCatalog.ToJson(BlockCatalog.FromJson(json)));
+        // 自定义代码自带的 end 原样保留；不是 for i = 1 的循环也原样保留
+        const string custom = "function f(a)\n    log(a)\nend\nfor i = 1, 2 do\n    do\n        local z = 1\n    end\n    log(\"在循环里\")\n"
+            + "    for j = 0, 3 do\n        log(j)\n    end\n    g = function(k)\n        return k\n    end\n    pcall(function()\n    end)\nend\n";
+        Assert.Equal(custom.Replace("    ", ""), BlockCatalog.ToLua(BlockCatalog.FromLua(custom)).Replace("\r", "").Replace("    ", ""));
         var tasks = LuaTaskFile.ToJson(new[] { new LuaTask { Name = "甲", Infinite = true, IntervalMs = 5, Script = lua, Blocks = json, Hotkey = "F1" } });
         Assert.Equal(tasks, LuaTaskFile.ToJson(LuaTaskFile.FromJson(tasks)));
     }
