@@ -1463,10 +1463,13 @@ public sealed class MainForm : Form, ILuaHost
     {
         using var dlg = new OpenFileDialog { Filter = "任务列表 (*.ajt)|*.ajt|所有文件 (*.*)|*.*" };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
+        List<LuaTask> loaded;   // 先读好再清空：坏文件不动现有列表
+        try { loaded = LuaTaskFile.FromJson(File.ReadAllText(dlg.FileName)); }
+        catch (Exception ex) { _log.Write("任务列表读取失败：" + ex.Message); return; }
         _current = null;
         _tasks.RaiseListChangedEvents = false;
         _tasks.Clear();
-        foreach (var t in LuaTaskFile.FromJson(File.ReadAllText(dlg.FileName))) _tasks.Add(t);
+        foreach (var t in loaded) _tasks.Add(t);
         _tasks.RaiseListChangedEvents = true;
         _tasks.ResetBindings();
         _taskPath = dlg.FileName;

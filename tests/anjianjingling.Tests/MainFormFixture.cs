@@ -52,6 +52,20 @@ public sealed class MainFormFixture : IDisposable
         return false;
     }
 
+    /// <summary>调用会弹出打开文件对话框的私有方法：填文件名，按“打开”（Mono 的对话框是托管窗体）。</summary>
+    public void OpenFile(string method, string path)
+    {
+        var run = Task.Run(() => Call(method));
+        Form? dlg = null;
+        Assert.True(Until(() => (dlg = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.AcceptButton != null))) != null, 20000));
+        Ui(() =>
+        {
+            dlg!.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            dlg.AcceptButton!.PerformClick();
+        });
+        Assert.True(run.Wait(30000));
+    }
+
     /// <summary>在控件树里按文字找按钮。</summary>
     public static Button FindButton(Control root, string text) =>
         root.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Trim() == text)

@@ -77,6 +77,19 @@ public sealed class StartTests(MainFormFixture app)
         Assert.Equal(Tasks.Select(t => (t.Name, t.Script)), back.Select(t => (t.Name, t.Script)));
         Assert.Equal(app.Ui(() => Editor.Script), File.ReadAllText(lua));
         Assert.True(app.WaitLog("任务列表已保存：" + ajt) && app.WaitLog("脚本已保存：" + lua));
+
+        app.OpenFile("OpenTaskList", ajt);   // 打开刚存的列表
+        Assert.True(app.WaitLog("已打开任务列表：" + ajt));
+        var opened = Tasks.ToArray();
+        Assert.Equal(back.Select(t => (t.Name, t.Script)), opened.Select(t => (t.Name, t.Script)));
+        var bad = Path.Combine(dir, "bad.ajt");
+        File.WriteAllText(bad, "[{\"Name\": \"坏\", \"LoopCount\": \"x\"}]");
+        app.OpenFile("OpenTaskList", bad);   // 坏文件：报错，原列表不动，之后的改动照常显示
+        Assert.True(app.WaitLog("任务列表读取失败："));
+        Assert.Equal(opened, Tasks.ToArray());
+        app.Call("AddTask");
+        Assert.Equal(opened.Length + 1, app.Ui(() => app.Field<ListBox>("_taskList").Items.Count));
+        app.Call("DeleteTask");
     }
 
     [Fact]

@@ -121,15 +121,7 @@ public sealed class VisionTests(MainFormFixture app) : IDisposable
         ShowPattern();
         var path = Save("模板.png");
         app.ClearLog();
-        var run = Task.Run(() => app.Call("TestFindImage"));
-        Form? dlg = null; // Mono 的 OpenFileDialog 是托管窗体：填文件名，按“打开”
-        WaitFor(() => (dlg = app.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.AcceptButton != null))) != null);
-        app.Ui(() =>
-        {
-            dlg!.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-            dlg.AcceptButton!.PerformClick();
-        });
-        Assert.True(run.Wait(30000));
+        app.OpenFile("TestFindImage", path);
         Assert.True(app.WaitLog($"找图测试：命中 ({X0 + 65}, {Y0 + 50})，相似度 1.000"), app.LogText);
     }
 }
