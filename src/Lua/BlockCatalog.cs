@@ -358,9 +358,9 @@ public static class BlockCatalog
             // end —— 专门用来闭合块结构（for/while/if/ifExists），自定义代码的 end 原样保留
             if (bare == "end")
             {
-                if (stack.Count > 0 && stack.Peek().Verbatim) into.Add(CustomOrNothing(raw));
                 if (stack.Count > 0)
                 {
+                    if (stack.Peek().Verbatim) into.Add(CustomOrNothing(raw));
                     stack.Peek().Ends--;
                     while (stack.Count > 0 && stack.Peek().Ends <= 0)
                         into = stack.Pop().ParentList;
@@ -457,7 +457,8 @@ public static class BlockCatalog
 
             // 纯变量赋值
             var mSet = Regex.Match(bare, @"^([A-Za-z_]\w*)\s*=\s*(.+)$");
-            if (mSet.Success && OpenEnds(bare) == 0)
+            int open = OpenEnds(bare);   // x = function(...) 这种带块的赋值留作自定义代码
+            if (mSet.Success && open == 0)
             {
                 into.Add(new LuaBlock { Key = "varSet", Values = { mSet.Groups[1].Value, mSet.Groups[2].Value.Trim() } });
                 continue;
@@ -465,7 +466,6 @@ public static class BlockCatalog
 
             var custom = CustomOrNothing(raw);
             into.Add(custom);
-            int open = OpenEnds(bare);
             if (open > 0) stack.Push(new Frame { Block = custom, ParentList = into, Ends = open, Verbatim = true });
             for (; open < 0 && stack.Count > 0 && stack.Peek().Verbatim; open++)   // end) 之类闭合自定义代码的块
                 if (--stack.Peek().Ends <= 0) stack.Pop();
