@@ -61,9 +61,8 @@ public sealed class WebViewBridge
             };
             _web.NavigationCompleted += handler;
             _web.CoreWebView2.Navigate(url);
-            var ok = await nav.Task;
-            return ok;
-        }, 30000);
+            return await nav.Task;
+        }, DefaultTimeoutMs);
     }
 
     public string ExecJs(string js)
