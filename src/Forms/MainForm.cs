@@ -351,7 +351,7 @@ public sealed class MainForm : Form, ILuaHost
             var idx = _taskList.IndexFromPoint(e.Location);
             if (idx < 0) return;
             var t = idx < _tasks.Count ? _tasks[idx] : null;
-            if (t != null && e.X >= _taskList.ClientSize.Width - 32 && (e.Y % 48) >= 16)
+            if (t != null && e.X >= _taskList.ClientSize.Width - 32 && (e.Y % _taskList.ItemHeight) >= 16)
             {
                 t.Enabled = !t.Enabled;
                 if (t == _current) _chkEnabled.Checked = t.Enabled;
@@ -1048,7 +1048,7 @@ public sealed class MainForm : Form, ILuaHost
                   + " · 热键 " + (string.IsNullOrEmpty(t.Hotkey) ? "未绑定" : t.Hotkey);
 
             if (has && string.IsNullOrWhiteSpace(t!.Script) && !string.IsNullOrWhiteSpace(t.Blocks))
-                t.Script = BlockCatalog.ToLua(BlockCatalog.FromJson(t.Blocks!));
+                t.Script = BlockCatalog.ToLua(BlockCatalog.FromJson(t.Blocks));
             _editor!.Script = t?.Script ?? "";
             _canvas!.ClearAll();
         }
