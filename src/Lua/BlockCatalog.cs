@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
 namespace anjianjingling.Lua;
@@ -360,7 +359,7 @@ public static class BlockCatalog
             {
                 if (stack.Count > 0)
                 {
-                    if (stack.Peek().Verbatim) into.Add(CustomOrNothing(raw));
+                    if (stack.Peek().Verbatim) into.Add(CustomCode(raw));
                     stack.Peek().Ends--;
                     while (stack.Count > 0 && stack.Peek().Ends <= 0)
                         into = stack.Pop().ParentList;
@@ -404,7 +403,7 @@ public static class BlockCatalog
                         }
                     }
                 }
-                if (!handled) into.Add(CustomOrNothing(raw));  // else 冒出来时栈不对？不吞，原样放
+                if (!handled) into.Add(CustomCode(raw));  // else 冒出来时栈不对？不吞，原样放
                 continue;
             }
 
@@ -464,7 +463,7 @@ public static class BlockCatalog
                 continue;
             }
 
-            var custom = CustomOrNothing(raw);
+            var custom = CustomCode(raw);
             into.Add(custom);
             if (open > 0) stack.Push(new Frame { Block = custom, ParentList = into, Ends = open, Verbatim = true });
             for (; open < 0 && stack.Count > 0 && stack.Peek().Verbatim; open++)   // end) 之类闭合自定义代码的块
@@ -481,7 +480,7 @@ public static class BlockCatalog
         return Regex.Matches(code, @"\b(?:function|do|if)\b").Count - Regex.Matches(code, @"\bend\b").Count;
     }
 
-    private static LuaBlock CustomOrNothing(string line)
+    private static LuaBlock CustomCode(string line)
     {
         // 剩下的一律作为"自定义代码"保留，转来转去最后也能原样跑
         return new LuaBlock { Key = "lua", Values = { line.Trim() } };
@@ -510,11 +509,10 @@ public static class BlockCatalog
             // ① 调用名里的点号必须先转义
             // ② RetCount 0/1/2 → 0 无返回值 · 1 单变量赋值 · 2 双变量赋值，
             //    0 用整行捕获所有槽位，带返回值的用左右两边分开捕获
-            string esc = Regex.Escape(t.Call).Replace(@"\.", @"\.");
-            int rets = t.RetCount;
+            string esc = Regex.Escape(t.Call);
             string reCallPart;
-            if (rets == 0) reCallPart = @"^(?:local\s+)?" + esc + @"\s*\((.*)\)$";
-            else if (rets == 1)
+            if (t.RetCount == 0) reCallPart = @"^(?:local\s+)?" + esc + @"\s*\((.*)\)$";
+            else if (t.RetCount == 1)
                 reCallPart = @"^(?:local\s+)?([A-Za-z_][\w\.]*)\s*=\s*" + esc + @"\s*\((.*)\)$";
             else
                 reCallPart = @"^(?:local\s+)?([A-Za-z_][\w\.]*\s*,\s*[A-Za-z_][\w\.]*)\s*=\s*" + esc + @"\s*\((.*)\)$";
