@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
 using anjianjingling.Browser;
 using anjianjingling.Common;
 using anjianjingling.Input;

@@ -23,7 +23,7 @@ public sealed class VisionTests(MainFormFixture app) : IDisposable
     static readonly Rectangle Crop = new(40, 30, 50, 40); // 模板在图案中的位置，中心 (65, 50)
     readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "aj_vision")).FullName;
     Form? _form;
-    ILuaHost Host => (ILuaHost)app.Form;
+    ILuaHost Host => app.Form;
 
     /// <summary>随机色块（通道 &lt; 200）与两块 FAFBFC：(120, 20)、(30, 50)。</summary>
     static Bitmap Draw()

@@ -32,7 +32,7 @@ internal sealed class AviWriter : IDisposable
 
         W("LIST"); W(192); W("hdrl");
         W("avih"); W(56);
-        W((int)(1_000_000 / _fps)); _avihMaxBytesPos = _fs.Position; W(0); W(0);
+        W(1_000_000 / _fps); _avihMaxBytesPos = _fs.Position; W(0); W(0);
         W(0x10); _avihFramesPos = _fs.Position; W(0); W(0); W(1);
         _avihBufPos = _fs.Position; W(0);
         W(_w); W(_h); W(0); W(0); W(0); W(0);

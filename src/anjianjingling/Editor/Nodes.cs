@@ -1,6 +1,3 @@
-using System.Text.Json.Serialization;
-using OpenCvSharp;
-
 namespace anjianjingling.Lua;
 
 public enum ArgKind { Number, Text, Key, Expr, Raw }

@@ -1,5 +1,3 @@
-using anjianjingling.Input;
-
 namespace anjianjingling.Lua;
 
 public enum LuaState { Idle, Running, Paused }
