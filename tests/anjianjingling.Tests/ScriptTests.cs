@@ -109,6 +109,19 @@ public sealed class ScriptTests(MainFormFixture app)
         Assert.True(app.WaitLog("■ 脚本已停止") && Until(() => State == "状态：空闲"));
     });
 
+    [Fact]
+    public void PauseJustAsTheScriptEndsLeavesTheEngineIdle()
+    {
+        LuaEngine? engine = null;
+        var host = new Moq.Mock<ILuaHost>();
+        host.Setup(h => h.Log("‖ 已暂停（F9 继续）")).Callback(() => Until(() => engine!.State == LuaState.Idle, 3000));   // 暂停记日志时脚本恰好跑完
+        engine = new LuaEngine(host.Object);
+        engine.Run("for i = 1, 100000 do end");
+        engine.PauseOrResume();
+        Assert.True(Until(() => engine.State == LuaState.Idle));
+        host.Verify(h => h.Log("‖ 已暂停（F9 继续）"));
+    }
+
     /// <summary>第一个任务怎样结束，队列就怎样结束：stop()（含协程里）、F10 打断长等待、光标到 (0, 0) 急停、运行错误；后续任务都不再执行。</summary>
     [Theory]
     [InlineData("log('前') stop() log('后')", false, "■ 脚本已停止")]

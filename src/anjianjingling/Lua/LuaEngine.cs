@@ -15,6 +15,7 @@ public sealed class LuaEngine
     private volatile bool _paused;
     private volatile bool _byPanic;
     private long _lastPanicCheckTick;
+    private readonly object _stateLock = new();   // 暂停/停止与执行线程收尾互斥：不对已释放的令牌源取消，收尾后不再留下「已暂停」
 
     public LuaState State { get; private set; } = LuaState.Idle;
 
@@ -165,11 +166,14 @@ public sealed class LuaEngine
             }
             finally
             {
-                _cts?.Dispose();
-                _cts = null;
-                _pauseGate.Set();
-                _paused = false;
-                SetState(LuaState.Idle);
+                lock (_stateLock)
+                {
+                    _cts?.Dispose();
+                    _cts = null;
+                    _pauseGate.Set();
+                    _paused = false;
+                    SetState(LuaState.Idle);
+                }
             }
         });
     }
@@ -189,19 +193,22 @@ public sealed class LuaEngine
 
     public void PauseOrResume()
     {
-        if (State == LuaState.Running)
+        lock (_stateLock)
         {
-            _paused = true;
-            _pauseGate.Reset();
-            _host.Log("‖ 已暂停（F9 继续）");
-            SetState(LuaState.Paused);
-        }
-        else if (State == LuaState.Paused)
-        {
-            _paused = false;
-            _pauseGate.Set();
-            _host.Log("▶ 继续执行");
-            SetState(LuaState.Running);
+            if (State == LuaState.Running)
+            {
+                _paused = true;
+                _pauseGate.Reset();
+                _host.Log("‖ 已暂停（F9 继续）");
+                SetState(LuaState.Paused);
+            }
+            else if (State == LuaState.Paused)
+            {
+                _paused = false;
+                _pauseGate.Set();
+                _host.Log("▶ 继续执行");
+                SetState(LuaState.Running);
+            }
         }
     }
 
@@ -211,7 +218,7 @@ public sealed class LuaEngine
         _byPanic = false;
         _paused = false;
         _pauseGate.Set(); // 解除暂停以便线程尽快退出
-        _cts?.Cancel();
+        lock (_stateLock) _cts?.Cancel();
     }
 
     private void SetState(LuaState s)
