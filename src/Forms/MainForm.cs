@@ -1131,7 +1131,7 @@ public sealed class MainForm : Form, ILuaHost
     void BuildParamPanel(LuaBlock? block)
     {
         _paramPanel!.SuspendLayout();
-        _paramPanel.Controls.Clear();
+        while (_paramPanel.Controls.Count > 0) _paramPanel.Controls[0].Dispose();   // 旧参数控件连同子控件释放（释放即移出面板）
         if (block == null)
         {
             _paramPanel.Controls.Add(new Label { Text = "选中一个积木后\n在这里修改参数", Dock = DockStyle.Top, Height = 60, ForeColor = C_Sub, Padding = new Padding(4, 12, 0, 0) });
@@ -1312,7 +1312,7 @@ public sealed class MainForm : Form, ILuaHost
 
     void RunTaskByHotkey(LuaTask t)
     {
-        SelectTask(t);                 // 同步选中任务 + 详情面板
+        _taskList.SelectedItem = t;    // 同步选中任务 + 详情面板（经 SelectedIndexChanged）
         _detailTabs.SelectedIndex = 0; // 切脚本页
         RunSelectedTask();
     }

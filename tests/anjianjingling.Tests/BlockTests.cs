@@ -32,6 +32,8 @@ public sealed class BlockTests(MainFormFixture app) : IDisposable
         app.Ui(() => host.Controls.OfType<TextBox>().Single().Text = "你好");   // 参数面板是新加的「日志」
         Assert.Contains("    log(\"你好\")\n", Script);
         Assert.Equal("日志 \"你好\"", app.Ui(() => host.Controls[0].Text));
+        Add("delay");   // 换选积木：旧参数控件释放
+        Assert.True(app.Ui(() => host.IsDisposed));
     }
 
     [Fact]

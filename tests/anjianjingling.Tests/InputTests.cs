@@ -148,8 +148,10 @@ public sealed class InputTests(MainFormFixture app)
         Host.KeyPress("F10");
         Assert.True(app.WaitLog("■ 脚本已停止"));
         Idle();
-        Host.KeyPress("F5");
+        app.Ui(() => app.Field<ListBox>("_taskList").SelectedItem = demo);
+        Host.KeyPress("F5"); // 列表里选着别的任务：热键任务被选中并运行
         Assert.True(app.WaitLog("运行任务：" + t.Name));
+        Assert.Same(t, app.Ui(() => app.Field<ListBox>("_taskList").SelectedItem));
         Host.KeyPress("F10");
         Idle();
         app.Ui(() => app.Field<ComboBox>("_cboHotkey").SelectedItem = "无");

@@ -128,6 +128,11 @@ public sealed class StartTests(MainFormFixture app)
         Host.TypeText("XY");
         Assert.True(Until(() => app.Ui(() => Editor.Script.Split('\n')[1].TrimEnd('\r').EndsWith("录制操作XY")
             && app.Field<ToolStripStatusLabel>("_ssCaret").Text == "行 2, 列 51")), app.Ui(() => Editor.Script));
+        // 选中第 1 行重新着色：选区里照常着色，字符串里的 -- 不算注释
+        app.Ui(() => Editor.Script = "log(\"a--b\") -- c\nlocal x");
+        Thread.Sleep(400);
+        var colors = app.Ui(() => { Editor.Inner.Select(0, 16); Editor.Highlight(); return new[] { 0, 7, 13 }.Select(i => { Editor.Inner.Select(i, 1); return Editor.Inner.SelectionColor; }).ToArray(); });
+        Assert.Equal(new[] { Color.FromArgb(30, 90, 200), Color.FromArgb(20, 130, 80), Color.FromArgb(140, 150, 165) }, colors);
         app.Ui(() => FindButton(app.Form, "插入示例").PerformClick());
         // 行号边栏问的第一可见行：滚到末尾后不是 0，回到开头是 0
         const BindingFlags S = BindingFlags.NonPublic | BindingFlags.Static;

@@ -149,7 +149,7 @@ public sealed class LuaEditor : UserControl
     }
 
     // ---- 语法高亮(Lua 关键字) ----
-    private static readonly Regex RxComment = new(@"--\[\[.*?\]\]|--[^\n]*", RegexOptions.Compiled | RegexOptions.Singleline);
+    private static readonly Regex RxComment = new(@"(?<str>""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*')|--\[\[.*?\]\]|--[^\n]*", RegexOptions.Compiled | RegexOptions.Singleline);   // 先遇到的字符串整段跳过：字符串里的 -- 不是注释
     private static readonly Regex RxString = new("\"(?:\\\\.|[^\"\\\\])*\"|'(?:\\\\.|[^'\\\\])*'", RegexOptions.Compiled);
     private static readonly Regex RxNumber = new(@"\b0x[0-9a-fA-F]+\b|\b\d+(\.\d+)?\b", RegexOptions.Compiled);   // 匹配数字
     private static readonly Regex RxKeyword = new(@"\b(and|break|do|else|elseif|end|false|for|function|goto|if|in|local|nil|not|or|repeat|return|then|true|until|while)\b", RegexOptions.Compiled);
@@ -183,7 +183,7 @@ public sealed class LuaEditor : UserControl
             Paint(RxComment, CComment, text);
 
             _rtb.Select(selStart, selLen);
-            if (selStart + selLen < _rtb.TextLength) _rtb.SelectionColor = CPlain;   // 文末不设：Mono 会在文末留下空的着色段，删去全文后绘制越界
+            if (selLen == 0 && selStart < _rtb.TextLength) _rtb.SelectionColor = CPlain;   // 有选区不设（保留其中的着色）；文末不设：Mono 会在文末留下空的着色段，删去全文后绘制越界
             SendMessage(_rtb.Handle, WM_SETREDRAW, 1, IntPtr.Zero);
             _rtb.Invalidate();
         }
@@ -195,7 +195,7 @@ public sealed class LuaEditor : UserControl
     {
         foreach (System.Text.RegularExpressions.Match m in rx.Matches(text))
         {
-            if (m.Length == 0) continue;
+            if (m.Length == 0 || m.Groups["str"].Success) continue;
             foreach (System.Text.RegularExpressions.Match p in RxLine.Matches(m.Value))   // 逐行着色：Mono 给含换行的选区着色后，点行尾会把光标放到换行之后
             {
                 _rtb.Select(m.Index + p.Index, p.Length);
