@@ -71,6 +71,7 @@ public sealed class RecorderTests(MainFormFixture app)
         "moveTo(6, 6)|delay(300)|moveTo(7, 7)|leftClick(7, 7)|delay(300)|moveTo(7, 7)|mouse.down(\"left\")|moveTo(9, 9)|moveTo(20, 30)|mouse.up(\"left\")|wheel(2)|wheel(-1)")]
     [InlineData(true, false, "M5,5 T50 M6,6 T300 M7,7 D7,7 U7,7 T300 D7,7 M9,9 U20,30 W120 W120 W-120",
         "leftClick(7, 7)|delay(300)|moveTo(7, 7)|mouse.down(\"left\")|moveTo(20, 30)|mouse.up(\"left\")|wheel(2)|wheel(-1)")]
+    [InlineData(true, true, "K162 D7,7 U7,7 T300 k162", "keyDown(\"CTRL\")|leftClick(7, 7)|delay(300)|keyUp(\"CTRL\")")]   // 按住 Ctrl 点击
     public void HookEventsBecomeLuaByTheRules(bool smartText, bool moves, string events, string lua)
     {
         var r = new InputRecorder { SmartText = smartText, RecordMouseMove = moves, MaxDelayMs = 1000 };

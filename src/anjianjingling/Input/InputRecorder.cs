@@ -24,6 +24,7 @@ public sealed class InputRecorder
     private readonly List<Step> _steps = new();
     private readonly HashSet<string> _mods = new();   // 正按住的修饰键
     private bool _modAlone;                           // 修饰键按下后还没按别的键
+    private readonly HashSet<string> _modsDown = new();   // 按住点鼠标而录成 keyDown 的修饰键，松开时录 keyUp
     private readonly Win32.HookProc _keyProc, _mouseProc;   // 存在字段里，免得委托被 GC 回收
     private IntPtr _keyHook, _mouseHook;
 
@@ -38,7 +39,7 @@ public sealed class InputRecorder
     public void Start()
     {
         if (IsRecording) return;
-        lock (_steps) { _steps.Clear(); _mods.Clear(); }
+        lock (_steps) { _steps.Clear(); _mods.Clear(); _modsDown.Clear(); }
         var hMod = Marshal.GetHINSTANCE(typeof(InputRecorder).Module);
         _keyHook = Win32.SetWindowsHookExW(Win32.WH_KEYBOARD_LL, _keyProc, hMod, 0);
         _mouseHook = Win32.SetWindowsHookExW(Win32.WH_MOUSE_LL, _mouseProc, hMod, 0);
@@ -112,6 +113,7 @@ public sealed class InputRecorder
         {
             // 单独按下又松开的修饰键记成一次按键；按住期间的自动重复不算
             if (down) _modAlone |= _mods.Add(mod);
+            else if (_modsDown.Remove(mod)) { _mods.Remove(mod); Add("keyUp", t, mod.ToUpperInvariant()); }
             else if (_mods.Remove(mod) && _modAlone) { Add("keyPress", t, mod.ToUpperInvariant()); _modAlone = false; }
             return;
         }
@@ -162,6 +164,9 @@ public sealed class InputRecorder
                 else Add("wheel", t, "", n: n);
                 break;
             case Win32.WM_LBUTTONDOWN or Win32.WM_RBUTTONDOWN or Win32.WM_MBUTTONDOWN:
+                // 按住修饰键点鼠标：修饰键录成 keyDown（松开时 keyUp），不再算单独按下
+                foreach (var m in ModOrder) if (_mods.Contains(m) && _modsDown.Add(m)) Add("keyDown", t, m.ToUpperInvariant());
+                _modAlone = false;
                 Add("down", t, button, x, y);
                 break;
             case Win32.WM_LBUTTONUP or Win32.WM_RBUTTONUP or Win32.WM_MBUTTONUP:
