@@ -149,8 +149,8 @@ public sealed class LuaEditor : UserControl
     }
 
     // ---- 语法高亮(Lua 关键字) ----
-    private static readonly Regex RxComment = new(@"(?<str>""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*')|--\[\[.*?\]\]|--[^\n]*", RegexOptions.Compiled | RegexOptions.Singleline);   // 先遇到的字符串整段跳过：字符串里的 -- 不是注释
     private static readonly Regex RxString = new("\"(?:\\\\.|[^\"\\\\])*\"|'(?:\\\\.|[^'\\\\])*'", RegexOptions.Compiled);
+    private static readonly Regex RxComment = new("(?<str>" + RxString + @")|--\[\[.*?\]\]|--[^\n]*", RegexOptions.Compiled | RegexOptions.Singleline);   // 先遇到的字符串整段跳过：字符串里的 -- 不是注释
     private static readonly Regex RxNumber = new(@"\b0x[0-9a-fA-F]+\b|\b\d+(\.\d+)?\b", RegexOptions.Compiled);   // 匹配数字
     private static readonly Regex RxKeyword = new(@"\b(and|break|do|else|elseif|end|false|for|function|goto|if|in|local|nil|not|or|repeat|return|then|true|until|while)\b", RegexOptions.Compiled);
     private static readonly Regex RxApi = new(@"\b(delay|delayRandom|moveTo|moveR|leftClick|rightClick|middleClick|doubleClick|wheel|drag|keyPress|keyDown|keyUp|hotkey|typeText|sayText|findImage|findColor|waitImage|exists|screenshot|colorAt|clipGet|clipSet|run|activate|log|stop|random|now|sleep|mouse|key|screen|win|sys|clip|browser)\b", RegexOptions.Compiled);
